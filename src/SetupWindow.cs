@@ -62,7 +62,7 @@ namespace ValriVio
                 _cts.Cancel();
                 // اگر آپدیت لغو بشه و برنامه قطع شده، دوباره بالا بیار که کاربر دست‌خالی نمونه
                 if (_stoppedApp && !_installed && _old?.Dir != null)
-                    Engine.Launch(_old.Dir, silent: false);
+                    Engine.Launch(_old.Dir, minimized: false);
             };
         }
 

@@ -1,0 +1,4 @@
+namespace ValriVio
+{
+    enum Mode { Install, Uninstall, Apply }
+}
