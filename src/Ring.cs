@@ -8,11 +8,11 @@ namespace ValriVio
     /// <summary>حلقه پیشرفت دور کاشی لوگو</summary>
     public sealed class Ring : FrameworkElement
     {
-        private static readonly Pen Stroke = Frozen(new Pen(new SolidColorBrush(Color.FromRgb(0x3D, 0x7B, 0xFF)), 4)
+        private readonly Pen _stroke = new Pen(new SolidColorBrush(Color.FromRgb(0x3D, 0x7B, 0xFF)), 4)
         {
             StartLineCap = PenLineCap.Round,
             EndLineCap = PenLineCap.Round
-        });
+        };
 
         private readonly RotateTransform _spin = new RotateTransform();
         private double _fraction;
@@ -24,8 +24,6 @@ namespace ValriVio
             // در حالت فارسی هم ساعتگرد بچرخه
             FlowDirection = FlowDirection.LeftToRight;
         }
-
-        private static Pen Frozen(Pen p) { p.Freeze(); return p; }
 
         /// <summary>سهم ۰ تا ۱ از بالا و ساعتگرد؛ ۱- یعنی نامعلوم و می‌چرخه</summary>
         public void SetProgress(double fraction)
@@ -42,10 +40,10 @@ namespace ValriVio
             double share = _fraction < 0 ? 0.25 : Math.Min(_fraction, 1);
             if (share <= 0) return;
             var c = new Point(ActualWidth / 2, ActualHeight / 2);
-            double r = Math.Min(ActualWidth, ActualHeight) / 2 - Stroke.Thickness;
+            double r = Math.Min(ActualWidth, ActualHeight) / 2 - _stroke.Thickness;
             if (share >= 1)
             {
-                dc.DrawEllipse(null, Stroke, c, r, r);
+                dc.DrawEllipse(null, _stroke, c, r, r);
                 return;
             }
             double a = share * 2 * Math.PI;
@@ -56,7 +54,7 @@ namespace ValriVio
                 ctx.ArcTo(new Point(c.X + r * Math.Sin(a), c.Y - r * Math.Cos(a)),
                     new Size(r, r), 0, share > 0.5, SweepDirection.Clockwise, true, false);
             }
-            dc.DrawGeometry(null, Stroke, g);
+            dc.DrawGeometry(null, _stroke, g);
         }
     }
 }
