@@ -168,6 +168,7 @@ namespace ValriVio
                 try
                 {
                     using var res = await c.GetAsync(ManifestUrl, ct).ConfigureAwait(false);
+                    res.EnsureSuccessStatusCode();
                     json = await res.Content.ReadAsStringAsync().ConfigureAwait(false);
                     Http = c;
                     break;
