@@ -5,7 +5,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
-using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
@@ -14,7 +13,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
 using Microsoft.Win32;
 
 namespace ValriVio
@@ -271,7 +269,7 @@ namespace ValriVio
         {
             Directory.CreateDirectory(CacheDir);
             string file = Path.Combine(CacheDir, "Dordabex-" + m.Version +
-                (m.Url.EndsWith(".zip", StringComparison.OrdinalIgnoreCase) ? ".zip" : ".exe"));
+                (IsPackage(m.Url) ? ".zip" : ".exe"));
             if (File.Exists(file) && HashOf(file) == m.Sha256)
                 return file;
 
@@ -581,7 +579,7 @@ namespace ValriVio
             RemoveGuard();
 
             // Startup entries: the autostart task, the launcher tasks and the Run value.
-            Run("schtasks.exe", $"/Delete /TN \"DordabexAutoStart\" /F", 20);
+            Run("schtasks.exe", "/Delete /TN \"DordabexAutoStart\" /F", 20);
             foreach (var n in LauncherTasks()) Run("schtasks.exe", $"/Delete /TN \"{n}\" /F", 20);
             try
             {
@@ -636,7 +634,7 @@ namespace ValriVio
         static void StopApp(Installed info, bool removeRules)
         {
             // Clear the restart actions first, or the service would come back.
-            Run("sc.exe", "failure DordabexGuard reset= 0 actions= \"\"", 30);
+            Run("sc.exe", $"failure {GuardService} reset= 0 actions= \"\"", 30);
             Run("sc.exe", "stop " + GuardService, 30);
             WaitServiceStopped();
 
