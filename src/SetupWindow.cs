@@ -482,7 +482,7 @@ namespace ValriVio
 
         private void Show(Panel panel)
         {
-            foreach (Panel p in new UIElement[] { WelcomePanel, ProgressPanel, DonePanel, RemovePanel })
+            foreach (var p in new Panel[] { WelcomePanel, ProgressPanel, DonePanel, RemovePanel })
             {
                 if (p != panel) p.Visibility = Visibility.Collapsed;
             }
